@@ -109,7 +109,8 @@ public class MLString:INullable,IBinarySerialize,IComparable
     public bool Regexp(string lang, string template)
     {
         Regex r = new Regex(template);
-        return r.IsMatch(GetLang(lang));
+        string value = GetLang(lang);
+        return value != null && r.IsMatch(value);
     }
     
     /// <summary>
@@ -397,11 +398,15 @@ public class MLString:INullable,IBinarySerialize,IComparable
         if (writer == null) {
             throw new ArgumentNullException("writer");
         }
-        // The size check counts one for the null flag plus the characters of every key and value,
-        // and rejects totals of 8000 or more, in line with MaxByteSize on the type.
+        // The size check counts one for the null flag plus the bytes written for every key and
+        // value (UTF-8 after a 7-bit encoded length), and rejects totals of 8000 or more, in line
+        // with MaxByteSize on the type.
         int index =1;
         foreach (var pair in vData) {
-            index += pair.Key.Length + pair.Value.Length;
+            foreach (string text in new[] { pair.Key, pair.Value }) {
+                int bytes = Encoding.UTF8.GetByteCount(text);
+                index += bytes + (bytes < 0x80 ? 1 : bytes < 0x4000 ? 2 : 3);
+            }
         }
         if (index >= 8000) {
             throw new IndexOutOfRangeException("MLString summary length " + index);
@@ -468,8 +473,8 @@ public static class MLStorage
             SqlCommand c = sc.CreateCommand();
             c.CommandText = "select value from MetaModel where Name = 'DefaultLanguage'";
             sc.Open();
-            string result = (string)c.ExecuteScalar();
-            // A missing DefaultLanguage row falls back to "ru".
+            string result = c.ExecuteScalar() as string;
+            // A missing DefaultLanguage row or a NULL value falls back to "ru".
             return result ?? "ru";
         }
     }
@@ -481,9 +486,9 @@ public static class MLStorage
             SqlCommand c = sc.CreateCommand();
             c.CommandText = "select value from MetaModel where Name = 'SystemLanguages'";
             sc.Open();
-            // The list is split on commas with no trimming; a missing row gives the single
-            // language "ru".
-            string[] result = ((string)c.ExecuteScalar())?.Split(',');
+            // The list is split on commas with no trimming; a missing row or a NULL value gives
+            // the single language "ru".
+            string[] result = (c.ExecuteScalar() as string)?.Split(',');
             return result ?? (new string[] { "ru" });
         }
     }
@@ -496,9 +501,9 @@ public static class MLStorage
             c.CommandText = "select value from MetaModel where Name = 'OneLangMode'";
             sc.Open();
             bool result;
-            // A missing row or text that Boolean.TryParse rejects means single-language mode is
-            // off.
-            if (!Boolean.TryParse((string)c.ExecuteScalar(), out result))
+            // A missing row, a NULL value or text that Boolean.TryParse rejects means
+            // single-language mode is off.
+            if (!Boolean.TryParse(c.ExecuteScalar() as string, out result))
             {
                 result = false;
             }
@@ -511,10 +516,13 @@ public static class MLStorage
     /// </summary>
     public static string ConnectionString = "context connection=true";
     /// <summary>
-    /// These settings are read once, when the class is first initialized, and cached. Later changes
-    /// to MetaModel are not seen until the static state is reset.
+    /// These settings are read once, on first use, over the ConnectionString set by then, and cached.
+    /// Later changes to MetaModel are not seen until the static state is reset.
     /// </summary>
-    public readonly static string DefaultLanguage=GetDefaultLang();
-    public readonly static string[] SystemLanguages=GetLanguages();
-    public readonly static bool OneLangMode=GetOneLangMode();
+    readonly static Lazy<string> defaultLanguage=new Lazy<string>(GetDefaultLang);
+    readonly static Lazy<string[]> systemLanguages=new Lazy<string[]>(GetLanguages);
+    readonly static Lazy<bool> oneLangMode=new Lazy<bool>(GetOneLangMode);
+    public static string DefaultLanguage { get { return defaultLanguage.Value; } }
+    public static string[] SystemLanguages { get { return systemLanguages.Value; } }
+    public static bool OneLangMode { get { return oneLangMode.Value; } }
 }

@@ -1,6 +1,7 @@
 // Stand-in for SQL Server's context connection, which exists only inside SQL Server, the host.
 // It opens the host's current database: one SQLite database in memory, shared by all its
-// connections and kept while one of them is open. Only the members this project calls are here.
+// connections and kept while one of them is open. Any other connection string is handed to
+// SQLite as it is. Only the members this project calls are here.
 using Microsoft.Data.Sqlite;
 
 namespace System.Data.SqlClient
@@ -10,11 +11,11 @@ namespace System.Data.SqlClient
         /// <summary>The SQLite database that the context connection opens.</summary>
         public const string ContextDatabase = "Data Source=context;Mode=Memory;Cache=Shared";
 
-        readonly SqliteConnection connection = new SqliteConnection(ContextDatabase);
+        readonly SqliteConnection connection;
 
-        /// <summary>Every connection string names the context connection here.</summary>
         public SqlConnection(string connectionString)
         {
+            connection = new SqliteConnection(connectionString == "context connection=true" ? ContextDatabase : connectionString);
         }
 
         public void Open()

@@ -2,7 +2,6 @@ using System;
 using System.Data.SqlClient;
 using System.Data.SqlTypes;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Runtime.Loader;
 using Microsoft.Data.Sqlite;
 using Xunit;
@@ -81,6 +80,7 @@ public class MLStringTests : IClassFixture<MLStringTests.ContextDatabase>
         MLString mls = Parse(Greeting);
         Assert.True(mls.Regexp("en", "^Hel+o$"));
         Assert.False(mls.Regexp("ru", "^Hel+o$"));
+        Assert.False(mls.Regexp("de", ".*"));
     }
 
     // Set a language
@@ -163,10 +163,10 @@ public class MLStringTests : IClassFixture<MLStringTests.ContextDatabase>
     }
 
     [Fact]
-    public void WriteRejects8000Characters()
+    public void WriteRejects8000Bytes()
     {
-        // One for the null flag, four for the keys, 7995 for the values.
-        MLString mls = Parse("{%en%}" + new string('a', 3997) + "{%ru%}" + new string('b', 3998));
+        // One for the null flag, 1 + 2 for each key, 2 + 3994 and 2 + 3995 for the values.
+        MLString mls = Parse("{%en%}" + new string('a', 3994) + "{%ru%}" + new string('b', 3995));
         Assert.Throws<IndexOutOfRangeException>(() => mls.Write(new BinaryWriter(new MemoryStream())));
     }
 
@@ -191,6 +191,19 @@ public class MLStringTests : IClassFixture<MLStringTests.ContextDatabase>
             Assert.Equal(new[] { "en", "de" }, type.GetProperty("SystemLanguages").GetValue(null));
             Assert.Equal(true, type.GetProperty("OneLangMode").GetValue(null));
         }, ("DefaultLanguage", "en"), ("SystemLanguages", "en,de"), ("OneLangMode", "True"));
+        // A connection string set before first use is the one the settings are read over.
+        using (SqliteConnection console = new SqliteConnection("Data Source=console;Mode=Memory;Cache=Shared"))
+        {
+            console.Open();
+            SqliteCommand deploy = console.CreateCommand();
+            deploy.CommandText = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "MetaModel.sql"));
+            deploy.ExecuteNonQuery();
+            WithSettings(type =>
+            {
+                type.Assembly.GetType("MLStorage").GetField("ConnectionString").SetValue(null, console.ConnectionString);
+                Assert.Equal("ru", type.GetProperty("DefaultLanguage").GetValue(null));
+            }, ("DefaultLanguage", "en"));
+        }
     }
 
     [Fact]
@@ -251,7 +264,7 @@ public class MLStringTests : IClassFixture<MLStringTests.ContextDatabase>
             deploy.CommandText = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "MetaModel.sql"));
             deploy.ExecuteNonQuery();
             // MLString here reads the deployed settings before any test changes MetaModel.
-            RuntimeHelpers.RunClassConstructor(typeof(MLStorage).TypeHandle);
+            _ = (MLStorage.DefaultLanguage, MLStorage.SystemLanguages, MLStorage.OneLangMode);
         }
 
         public void Dispose()
