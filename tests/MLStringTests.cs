@@ -192,15 +192,13 @@ public class MLStringTests : IClassFixture<MLStringTests.ContextDatabase>
             Assert.Equal(true, type.GetProperty("OneLangMode").GetValue(null));
         }, ("DefaultLanguage", "en"), ("SystemLanguages", "en,de"), ("OneLangMode", "True"));
         // A connection string set before first use is the one the settings are read over.
-        using (SqliteConnection console = new SqliteConnection("Data Source=console;Mode=Memory;Cache=Shared"))
+        const string ConsoleDatabase = "Data Source=console;Mode=Memory;Cache=Shared";
+        using (SqlConnection console = new SqlConnection(ConsoleDatabase))
         {
-            console.Open();
-            SqliteCommand deploy = console.CreateCommand();
-            deploy.CommandText = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "MetaModel.sql"));
-            deploy.ExecuteNonQuery();
+            DeployMetaModel(console);
             WithSettings(type =>
             {
-                type.Assembly.GetType("MLStorage").GetField("ConnectionString").SetValue(null, console.ConnectionString);
+                type.Assembly.GetType("MLStorage").GetField("ConnectionString").SetValue(null, ConsoleDatabase);
                 Assert.Equal("ru", type.GetProperty("DefaultLanguage").GetValue(null));
             }, ("DefaultLanguage", "en"));
         }
@@ -249,6 +247,15 @@ public class MLStringTests : IClassFixture<MLStringTests.ContextDatabase>
         }
     }
 
+    /// <summary>Opens the connection and runs MetaModel.sql over it.</summary>
+    static void DeployMetaModel(SqlConnection connection)
+    {
+        connection.Open();
+        SqlCommand deploy = connection.CreateCommand();
+        deploy.CommandText = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "MetaModel.sql"));
+        deploy.ExecuteNonQuery();
+    }
+
     /// <summary>
     /// Deploys MetaModel into the context database, as on SQL Server before the type is used, and
     /// keeps the database open while the tests run.
@@ -259,10 +266,7 @@ public class MLStringTests : IClassFixture<MLStringTests.ContextDatabase>
 
         public ContextDatabase()
         {
-            context.Open();
-            SqlCommand deploy = context.CreateCommand();
-            deploy.CommandText = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "MetaModel.sql"));
-            deploy.ExecuteNonQuery();
+            DeployMetaModel(context);
             // MLString here reads the deployed settings before any test changes MetaModel.
             _ = (MLStorage.DefaultLanguage, MLStorage.SystemLanguages, MLStorage.OneLangMode);
         }
