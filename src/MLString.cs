@@ -144,8 +144,7 @@ public class MLString:INullable,IBinarySerialize,IComparable
         if (string.IsNullOrEmpty(langKeys)) return GetLang(defaultLang);
         // Keys are used exactly as split, so spaces around commas become part of the key. The
         // first key found wins, and the default language is used only when none match.
-        var langs=langKeys.Split(',');
-        foreach (string str in langs)
+        foreach (string str in langKeys.Split(','))
         {
             if (vData.ContainsKey(str)) return vData[str];
         }
