@@ -400,15 +400,15 @@ public class MLString:INullable,IBinarySerialize,IComparable
         // The size check counts one for the null flag plus the bytes written for every key and
         // value (UTF-8 after a 7-bit encoded length), and rejects totals of 8000 or more, in line
         // with MaxByteSize on the type.
-        int index =1;
+        int length =1;
         foreach (var pair in vData) {
             foreach (string text in new[] { pair.Key, pair.Value }) {
                 int bytes = Encoding.UTF8.GetByteCount(text);
-                index += bytes + (bytes < 0x80 ? 1 : bytes < 0x4000 ? 2 : 3);
+                length += bytes + (bytes < 0x80 ? 1 : bytes < 0x4000 ? 2 : 3);
             }
         }
-        if (index >= 8000) {
-            throw new IndexOutOfRangeException("MLString summary length " + index);
+        if (length >= 8000) {
+            throw new IndexOutOfRangeException("MLString summary length " + length);
         }
         byte isNull = this.IsNull ? (byte)1 : (byte)0;
         writer.Write(isNull);
